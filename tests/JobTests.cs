@@ -18,7 +18,7 @@ namespace QCA_ROTATE_NOT.Tests
 
         /// <summary>The two values that A checks at a level: the fourth field of lines 1828 + 607*level + 17 and + 53.</summary>
         static Func<int, string> Level(int level, string first, string second) =>
-            i => i == 1845 + 607 * level ? "0 0 0 " + first : i == 1881 + 607 * level ? "0 0 0 " + second : null;
+            i => i == 1828 + 607 * level + 17 ? "0 0 0 " + first : i == 1828 + 607 * level + 53 ? "0 0 0 " + second : null;
 
         /// <summary>The +1, -1, +1, -1 pattern that W and C keep, in the third field of lines 640, 665, 1255 and 1275.</summary>
         static string Pattern(int i) =>

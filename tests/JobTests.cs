@@ -68,7 +68,7 @@ namespace QCA_ROTATE_NOT.Tests
                 s.Expect("Simulation time per circuit:");
                 s.Type("\r");
                 string shown = s.Expect(Done);
-                Assert.Contains("Total Circuits:22", shown);
+                Assert.Contains("Total Circuits:33", shown);
                 Assert.Contains("(30s each citcuit using 30 Threads):1 H.", shown);
             }
         }
@@ -83,6 +83,14 @@ namespace QCA_ROTATE_NOT.Tests
                 s.Start("", 'F');
                 s.Expect(Done);
                 Assert.True(File.Exists(s["_Results/r"]) && File.Exists(s["_Outputs/o"]));
+                // Later runs move the new folders to the first free name with one more '_'.
+                for (int run = 0; run < 2; run++)
+                {
+                    s.Type(" ");
+                    s.Next('F');
+                    s.Expect(Done);
+                }
+                Assert.True(Directory.Exists(s["___Results"]) && Directory.Exists(s["___Outputs"]));
                 Assert.Empty(Directory.GetFileSystemEntries(s["Results"]));
                 Assert.Empty(Directory.GetFileSystemEntries(s["Outputs"]));
             }
@@ -99,6 +107,7 @@ namespace QCA_ROTATE_NOT.Tests
                 s.Result("Results/000002_2_1", Level(15, "0.9", "0.1"));
                 // Level 9 misses by its second value; level 5 hits at both bounds.
                 s.Result("Results/000003_0_2", Level(9, "0.9", "7.100000e-001"), Level(5, "7.000000e-001", "0.7"));
+                File.WriteAllLines(s["Results/000004_1_2"], new[] { "0 0 0 0" });
                 s.Type(" ");
                 s.Next('A');
                 s.Expect(Done);
@@ -155,13 +164,14 @@ namespace QCA_ROTATE_NOT.Tests
                 s.Result("Results/kept", Pattern);
                 s.Result("Results/flat");
                 s.Result("Results/late", i => i == 1275 ? "0 0 1.000000e+000 0" : null, Pattern);
+                File.WriteAllLines(s["Results/short"], new[] { "0 0 1.000000e+000 0" });
                 s.Start("", 'C');
                 string listed = s.Expect("Press D to delete ...");
-                Assert.Equal(2, Regex.Matches(listed, "/Results/(flat|late) : ").Count);
+                Assert.Equal(3, Regex.Matches(listed, "/Results/(flat|late|short) : ").Count);
                 Assert.DoesNotContain("kept", listed);
                 s.Type("d");
                 s.Expect(Done);
-                Assert.Equal(new[] { "flat", "kept", "late" }, Circuits(s, "Results"));
+                Assert.Equal(new[] { "flat", "kept", "late", "short" }, Circuits(s, "Results"));
 
                 s.Type(" ");
                 s.Next('C');
@@ -199,6 +209,9 @@ namespace QCA_ROTATE_NOT.Tests
                 s.Type("two\r");
                 s.Expect("Enter Number of Cores:");
                 s.Type("2\r");
+                // A result cut short by the simulator is deleted, not read past its end.
+                shown += s.Expect("Waiting for ");
+                File.WriteAllLines(s["Results/" + names[20]], new[] { "0 0 1.000000e+000 0" });
                 shown += s.Expect(Done, 180);
 
                 Assert.Equal(19, Regex.Matches(shown, "Deleteing ").Count);
